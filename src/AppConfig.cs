@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace QuaraRen
 {
@@ -266,17 +267,16 @@ namespace QuaraRen
             int colonIdx = json.IndexOf(':', keyIdx + searchKey.Length);
             if (colonIdx == -1) return fallback;
             
-            // This search can run past the current value; for "Port": 3000,
-            // "AutoStartWithWindows": true it would pick up the next key's quotes.
+            // A quoted value is taken only where the value starts with a quote, so a bare value is
+            // not read past into the next key's quotes. It ends at the first quote that is not
+            // escaped, and the escapes that Save writes are undone.
             int quoteStart = json.IndexOf('"', colonIdx);
-            if (quoteStart != -1)
+            if (quoteStart != -1 && json.Substring(colonIdx + 1, quoteStart - colonIdx - 1).Trim().Length == 0)
             {
-                int quoteEnd = json.IndexOf('"', quoteStart + 1);
-                if (quoteEnd != -1)
+                Match quoted = Regex.Match(json.Substring(quoteStart + 1), "^(?:[^\"\\\\]|\\\\.)*(?=\")");
+                if (quoted.Success)
                 {
-                    // Escapes are not undone, so a saved value with \" stops at the backslash and
-                    // keeps the escape.
-                    return json.Substring(quoteStart + 1, quoteEnd - quoteStart - 1);
+                    return Regex.Replace(quoted.Value, "\\\\(.)", "$1");
                 }
             }
             
