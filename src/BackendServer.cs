@@ -230,9 +230,10 @@ namespace QuaraRen
                     while (reader.Read())
                     {
                         Dictionary<string, object> row = new Dictionary<string, object>();
+                        // JavaScriptSerializer writes DBNull as null.
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                            row[reader.GetName(i)] = reader.GetValue(i);
                         }
                         rows.Add(row);
                     }

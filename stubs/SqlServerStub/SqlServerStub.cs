@@ -144,7 +144,11 @@ namespace SqlServerStub
                         SendMessage(stream, packetSize, reply.ToArray());
                     }
                 }
-                catch (IOException) { }
+                catch (Exception)
+                {
+                    // The client went away or sent what this stand-in does not speak: the
+                    // connection ends, the server goes on.
+                }
                 finally
                 {
                     if (db != null) db.Dispose();
