@@ -38,7 +38,8 @@ namespace SqlServerStub
         public void Start()
         {
             Directory.CreateDirectory(_dataDir);
-            CreateDatabase("master");
+            // Opening a database makes its file.
+            Open("master").Dispose();
             _listener.Start();
             new Thread(() =>
             {
@@ -62,14 +63,6 @@ namespace SqlServerStub
         private string DatabasePath(string name)
         {
             return Path.Combine(_dataDir, name + ".db");
-        }
-
-        private void CreateDatabase(string name)
-        {
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + DatabasePath(name)))
-            {
-                db.Open();
-            }
         }
 
         private void Serve(TcpClient client)
@@ -179,7 +172,7 @@ namespace SqlServerStub
                 if (failed)
                     WriteError(w, 1801, 16, "Database '" + name + "' already exists. Choose a different database name.");
                 else
-                    CreateDatabase(name);
+                    Open(name).Dispose();
             }
             else if (use.Success)
             {
