@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -307,9 +308,9 @@ namespace QuaraRen
             }
             else
             {
-                // Values are joined without quoting, so a ';' in the user name or password splits
-                // the connection string.
-                return "Server=" + srv + ";Database=" + db + ";User Id=" + UserName + ";Password=" + Password + ";TrustServerCertificate=True;Connect Timeout=4;";
+                // The builder quotes the user name and password, so a ';' or '=' stays inside its
+                // value.
+                return new SqlConnectionStringBuilder("Server=" + srv + ";Database=" + db + ";TrustServerCertificate=True;Connect Timeout=4;") { UserID = UserName, Password = Password }.ConnectionString;
             }
         }
     }

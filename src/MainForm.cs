@@ -628,7 +628,9 @@ namespace QuaraRen
                 if (isWinAuth)
                     connStr = "Server=" + server + ";Database=" + db + ";Integrated Security=True;TrustServerCertificate=True;Connect Timeout=2;";
                 else
-                    connStr = "Server=" + server + ";Database=" + db + ";User Id=" + user + ";Password=" + pass + ";TrustServerCertificate=True;Connect Timeout=2;";
+                    // The builder quotes the user name and password, so a ';' or '=' stays inside
+                    // its value.
+                    connStr = new System.Data.SqlClient.SqlConnectionStringBuilder("Server=" + server + ";Database=" + db + ";TrustServerCertificate=True;Connect Timeout=2;") { UserID = user, Password = pass }.ConnectionString;
 
                 try
                 {
