@@ -506,9 +506,9 @@ namespace QuaraRen
                 _config.Save();
 
                 string exePath = Application.ExecutablePath;
-                // The executable path is quoted so paths containing spaces survive inside binPath,
-                // and the whole value is quoted again in scArgs.
-                string servicePath = "\"" + exePath + "\" --service";
+                // The executable path is quoted with escaped quotes, so sc reads them as part of
+                // the one binPath value that scArgs quotes, and a path containing spaces survives.
+                string servicePath = "\\\"" + exePath + "\\\" --service";
 
                 string scCmd = "cmd.exe";
                 // The chained commands are joined with single '&', so every step runs even when an
@@ -555,9 +555,10 @@ namespace QuaraRen
                 if (p != null)
                 {
                     // The wait is capped at 10000 ms so a hung sc call cannot freeze the UI thread
-                    // indefinitely; after the timeout the method returns while the command may
-                    // still be running.
-                    p.WaitForExit(10000);
+                    // indefinitely; a command still running then, or one that exits with an error
+                    // code, throws, and the caller reports it as a service error.
+                    if (!p.WaitForExit(10000)) throw new TimeoutException(filename + " did not finish within 10 seconds.");
+                    if (p.ExitCode != 0) throw new Exception(filename + " exited with code " + p.ExitCode + ".");
                 }
             }
         }
