@@ -680,6 +680,7 @@ namespace QuaraRen
             {
                 // Restart manual background worker
                 BackendServer.Restart(_config);
+                string serviceError = null;
 
                 // If service is running, restart it too
                 if (IsServiceRunning())
@@ -691,12 +692,12 @@ namespace QuaraRen
                             controller.Stop();
                             // The wait is bounded at three seconds; if the service has not stopped
                             // by then, WaitForStatus throws a timeout and Start is skipped,
-                            // leaving the service stopped.
+                            // leaving the service stopped, which the message below reports.
                             controller.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(3));
                             controller.Start();
                         }
                     }
-                    catch { }
+                    catch (Exception ex) { serviceError = ex.Message; }
                 }
 
                 this.BeginInvoke((MethodInvoker)(() =>
@@ -704,7 +705,10 @@ namespace QuaraRen
                     UpdateServerStatusLabel();
                     UpdateServiceStatusLabel();
                     notifyIcon.ShowBalloonTip(2000, "WeltaVel API Server", "Settings saved! Running on port " + _config.Port, ToolTipIcon.Info);
-                    MessageBox.Show(this, "Settings saved successfully!\n\nThe WeltaVel API Server is now running in the background with active database: " + _config.DatabaseName, "Saved", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    if (serviceError != null)
+                        MessageBox.Show(this, "Settings saved, but the Windows Service could not be restarted:\n\n" + serviceError, "Service Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    else
+                        MessageBox.Show(this, "Settings saved successfully!\n\nThe WeltaVel API Server is now running in the background with active database: " + _config.DatabaseName, "Saved", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     // The window is hidden only after the user dismisses the message box, since
                     // MessageBox.Show blocks.
                     this.Hide();
@@ -742,6 +746,7 @@ namespace QuaraRen
             trayMenu.Items.Add("Open Settings", null, (s, e) => { this.Show(); this.WindowState = FormWindowState.Normal; this.BringToFront(); });
             trayMenu.Items.Add(new ToolStripSeparator());
             trayMenu.Items.Add("Restart API Service", null, (s, e) => {
+                string serviceError = null;
                 if (IsServiceRunning())
                 {
                     try
@@ -755,14 +760,17 @@ namespace QuaraRen
                             controller.Start();
                         }
                     }
-                    catch { }
+                    catch (Exception ex) { serviceError = ex.Message; }
                 }
                 // This runs on the UI thread, so the service stop/start above blocks the tray menu
                 // and window for up to the wait timeout.
                 BackendServer.Restart(_config);
                 UpdateServerStatusLabel();
                 UpdateServiceStatusLabel();
-                notifyIcon.ShowBalloonTip(1500, "WeltaVel API", "Service restarted successfully", ToolTipIcon.Info);
+                if (serviceError != null)
+                    notifyIcon.ShowBalloonTip(3000, "WeltaVel API", "Windows Service restart failed: " + serviceError, ToolTipIcon.Warning);
+                else
+                    notifyIcon.ShowBalloonTip(1500, "WeltaVel API", "Service restarted successfully", ToolTipIcon.Info);
             });
             trayMenu.Items.Add(new ToolStripSeparator());
             trayMenu.Items.Add("Exit WeltaVel API", null, (s, e) => {
