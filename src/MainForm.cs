@@ -586,10 +586,13 @@ namespace QuaraRen
             {
                 try
                 {
-                    Ping ping = new Ping();
-                    // Ping.Send blocks for up to 1200 ms, hence the thread pool; an unresolvable
-                    // host throws and is reported in the catch.
-                    PingReply reply = ping.Send(host, 1200);
+                    PingReply reply;
+                    using (Ping ping = new Ping())
+                    {
+                        // Ping.Send blocks for up to 1200 ms, hence the thread pool; an
+                        // unresolvable host throws and is reported in the catch.
+                        reply = ping.Send(host, 1200);
+                    }
                     this.BeginInvoke((MethodInvoker)(() =>
                     {
                         if (reply.Status == IPStatus.Success)
