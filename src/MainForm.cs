@@ -309,7 +309,7 @@ namespace QuaraRen
                 Multiline = true,
                 ReadOnly = true,
                 BackColor = Color.FromArgb(241, 245, 249),
-                ForeColor = Color.FromArgb(30, 41, 59),
+                ForeColor = textColor,
                 Font = new Font("Consolas", 8.5f),
                 BorderStyle = BorderStyle.FixedSingle
             };
@@ -423,7 +423,7 @@ namespace QuaraRen
                     // Constructing the controller does not fail for a missing service; reading
                     // Status does, and that exception is what drives the "Not Installed" branch
                     // below.
-                    using (var controller = new System.ServiceProcess.ServiceController("CyleRiaService"))
+                    using (var controller = new System.ServiceProcess.ServiceController(Program.SERVICE_NAME))
                     {
                         var status = controller.Status;
                         // status is captured before marshalling so the controller can be disposed
@@ -475,7 +475,7 @@ namespace QuaraRen
         {
             try
             {
-                using (var controller = new System.ServiceProcess.ServiceController("CyleRiaService"))
+                using (var controller = new System.ServiceProcess.ServiceController(Program.SERVICE_NAME))
                 {
                     return controller.Status == System.ServiceProcess.ServiceControllerStatus.Running;
                 }
@@ -690,7 +690,7 @@ namespace QuaraRen
                 {
                     try
                     {
-                        using (var controller = new System.ServiceProcess.ServiceController("CyleRiaService"))
+                        using (var controller = new System.ServiceProcess.ServiceController(Program.SERVICE_NAME))
                         {
                             controller.Stop();
                             // The wait is bounded at three seconds; if the service has not stopped
@@ -754,7 +754,7 @@ namespace QuaraRen
                 {
                     try
                     {
-                        using (var controller = new System.ServiceProcess.ServiceController("CyleRiaService"))
+                        using (var controller = new System.ServiceProcess.ServiceController(Program.SERVICE_NAME))
                         {
                             controller.Stop();
                             // This wait is four seconds instead of three; a timeout here also
