@@ -190,7 +190,7 @@ namespace QuaraRen
         public void Save()
         {
             string exeDir = AppDomain.CurrentDomain.BaseDirectory;
-            string cfgPath1 = Path.Combine(exeDir, "weltavel_config.json");
+            string cfgPath = Path.Combine(exeDir, "weltavel_config.json");
             
             // Write directly to standard path
             try
@@ -208,7 +208,7 @@ namespace QuaraRen
                 string json = sb.ToString();
                 // The file beside the executable is always written, even if Load read a different
                 // candidate.
-                File.WriteAllText(cfgPath1, json);
+                File.WriteAllText(cfgPath, json);
 
                 // Also save to all existing candidate paths to keep in sync
                 string[] candidates = GetCandidateConfigPaths();
@@ -219,7 +219,7 @@ namespace QuaraRen
                         string abs = Path.GetFullPath(c);
                         // Plain string comparison, so the same file under different case or
                         // separators is written twice.
-                        if (abs != cfgPath1 && File.Exists(abs))
+                        if (abs != cfgPath && File.Exists(abs))
                         {
                             File.WriteAllText(abs, json);
                         }
@@ -283,9 +283,9 @@ namespace QuaraRen
             
             // A bare value ends at a comma, brace or line break; "Port": 3000, gives "3000" after
             // Trim.
-            int commaIdx = json.IndexOfAny(new char[] { ',', '}', '\r', '\n' }, colonIdx + 1);
-            if (commaIdx == -1) commaIdx = json.Length;
-            return json.Substring(colonIdx + 1, commaIdx - colonIdx - 1).Trim();
+            int endIdx = json.IndexOfAny(new char[] { ',', '}', '\r', '\n' }, colonIdx + 1);
+            if (endIdx == -1) endIdx = json.Length;
+            return json.Substring(colonIdx + 1, endIdx - colonIdx - 1).Trim();
         }
 
         public string BuildConnectionString(string overrideDb = null)
